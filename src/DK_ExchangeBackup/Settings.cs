@@ -73,10 +73,10 @@ namespace DK_ExchangeBackup
         {
             try
             {
-                if (!System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(DefaultConfigFile)))
+                if (!System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(DefaultConfigFile))))
                 {
                     // This also creates any missing parent folders in the path.
-                    System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(DefaultConfigFile));
+                    System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(DefaultConfigFile)));
                 }
 
                 // FileMode.Create overwrites an existing file, so nothing from an older, longer
