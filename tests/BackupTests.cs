@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Xml.Linq;
 using System.Collections.Generic;
 using Xunit;
@@ -35,9 +34,6 @@ namespace Tests
             Message("Public Folders/News/n1.txt");
             File.WriteAllText("ExcludedMailBoxes.txt", "Recipients-cat\n");
             Environment.SetEnvironmentVariable("EXCHANGE_STANDIN_DIR", server);
-            //public folders are exported once a process
-            typeof(Dk_ExchangeExported.Dk_ExchangeExported).GetField("publicExported", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-            typeof(Dk_ExchangeExported.Dk_ExchangeExported).GetField("publicIsExporting", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
         }
 
         public void Dispose()
@@ -98,6 +94,7 @@ namespace Tests
         {
             Assert.True(Backup());
             Message("Recipients-ann/Inbox/a3.txt");
+            Message("Public Folders/News/n2.txt");
             File.Delete(Path.Combine(server, "Recipients-ann/Inbox/a1.txt"));
 
             Assert.True(Backup());
@@ -105,6 +102,20 @@ namespace Tests
             Assert.Equal(new[] { "a2.txt", "a3.txt" }, Names(Folder("Recipients-ann", "Inbox")));
             Assert.Equal(new[] { "p1.txt" }, Names(Folder("Recipients-ann", "Inbox", "Projects")));
             Assert.Equal(new[] { "b1.txt" }, Names(Folder("Recipients-ben", "Inbox")));
+            Assert.Equal(new[] { "n1.txt", "n2.txt" }, Names(Folder("Public Folders", "News")));
+
+            //a copy already gone from the archive doesn't stop the deletes after it
+            string inbox = Folder("Recipients-ann", "Inbox") + "\\FolderData.DK_ExchData";
+            XDocument archive = XDocument.Load(inbox);
+            archive.Root.Element("Message").Remove();
+            archive.Save(inbox);
+            File.Delete(Path.Combine(server, "Recipients-ann/Inbox/a2.txt"));
+            File.Delete(Path.Combine(server, "Recipients-ann/Inbox/a3.txt"));
+            Message("Recipients-ann/Inbox/a4.txt");
+
+            Assert.True(Backup());
+
+            Assert.Equal(new[] { "a4.txt" }, Names(Folder("Recipients-ann", "Inbox")));
         }
 
         [Fact]

@@ -34,7 +34,7 @@ namespace Dk_ExchangeExported
         List<string> ExcludeMailboxes = new List<string>();
 
         //Conversion of TooLong Names to shorter temp names
-        Dictionary<string, string> tempLongFileName = new Dictionary<string, string>();
+        ThreadLocal<Dictionary<string, string>> tempLongFileName = new ThreadLocal<Dictionary<string, string>>(() => new Dictionary<string, string>());
         
         
         //Default Properties
@@ -112,6 +112,8 @@ namespace Dk_ExchangeExported
             MainExportDir = _ExportPath;
             serverName = System.Environment.MachineName;
             WorkerThreadsCount  = _WorkerThreadsCount;
+            publicExported = false;
+            publicIsExporting = false;
 
             //Inititate the worker threads array
             WorkerThreads = new BackgroundWorker[WorkerThreadsCount];
@@ -283,7 +285,7 @@ namespace Dk_ExchangeExported
                             }
                         }
                     }
-                    else File.Create(excludedMailBoxesFilename);
+                    else File.Create(excludedMailBoxesFilename).Close();
                 }
                 catch { }
                 
@@ -491,10 +493,10 @@ namespace Dk_ExchangeExported
             //Change Long file and folder names to db value
             //Files with too long filename or paths where exported with temp filenames..
            
-            if (tempLongFileName.Count > 0)
+            if (tempLongFileName.Value.Count > 0)
             {
                 GlobalCommands GB = new GlobalCommands();
-                foreach (KeyValuePair<string, string> kp in tempLongFileName)
+                foreach (KeyValuePair<string, string> kp in tempLongFileName.Value)
                 {
                     List<string> files = new List<string>();
                     List<string> dirs = new List<string>();
@@ -523,6 +525,7 @@ namespace Dk_ExchangeExported
 
                    
                 }
+                tempLongFileName.Value.Clear();
             }
 
         }
@@ -772,7 +775,7 @@ namespace Dk_ExchangeExported
                         String tempOutFile = string.Format(@"{0}\FolderData{1}", tempFolder, pst_Ext);
                         
                         //For later use when we restore
-                        tempLongFileName.Add(OutFile, tempOutFile);
+                        tempLongFileName.Value.Add(OutFile, tempOutFile);
 
                         gb.CreateNewDir(tempFolder);
                         // Existing files for this folder are moved to the temporary folder so the
@@ -827,6 +830,7 @@ namespace Dk_ExchangeExported
                     catch
                     {
                         Dk_ExchangeObjects.Dk_ExchangeObjects.WriteToLog("Error in creating FolderDataFile for : " + curOutFolder + "\\" + folder2.Name, true);
+                        continue;
                     }
 
                     //Duplicate all items in IPM Root
@@ -834,6 +838,7 @@ namespace Dk_ExchangeExported
                     {
                         //Create Pst
                         outStore = session.Stores.AddPSTStore(OutFile, null, pstName);
+                        stores.Add(outStore);
                         folder2.CopyTo(outStore.IPMRootFolder);
                     }
                     else
@@ -1062,9 +1067,13 @@ namespace Dk_ExchangeExported
                                                     }
 
                                                     // Sets an expiry in the past before deleting the
-                                                    // copy held in the archive.
-                                                    msgToDel.ExpiryTime = new DateTime(2000, 1, 1);
-                                                    msgToDel.Delete(0);
+                                                    // copy held in the archive; a copy not found there
+                                                    // is left and only its record is dropped.
+                                                    if (msgToDel != null)
+                                                    {
+                                                        msgToDel.ExpiryTime = new DateTime(2000, 1, 1);
+                                                        msgToDel.Delete(0);
+                                                    }
                                                     FD.EntryIds.Remove(hash);
                                                 }
                                             }
@@ -1072,6 +1081,7 @@ namespace Dk_ExchangeExported
                                             {
                                                 Dk_ExchangeObjects.Dk_ExchangeObjects.WriteToLog(strMsg + "(Error in Delete Msg)", true);
                                                 Dk_ExchangeObjects.Dk_ExchangeObjects.WriteToLog(ex.Message, true);
+                                                secondExport = false;
                                                 break;
                                             }
 
