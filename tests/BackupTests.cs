@@ -193,11 +193,11 @@ namespace Tests
         public void UnreadableFolderDataIsReportedAndLeavesTheRecordEmpty()
         {
             Dk_ExchangeObjects.Dk_ExchangeObjects.FolderData missing = new Dk_ExchangeObjects.Dk_ExchangeObjects.FolderData("Inbox");
-            Assert.False(missing.Desrialize());
+            Assert.False(missing.Deserialize());
 
             File.WriteAllText(missing.DataFullName, "{\"FolderName\":\"Inbox\",\"ItemsSyncString\":\"state\",\"EntryIds\":{\"x\":");
             Dk_ExchangeObjects.Dk_ExchangeObjects.FolderData truncated = new Dk_ExchangeObjects.Dk_ExchangeObjects.FolderData("Inbox");
-            Assert.False(truncated.Desrialize());
+            Assert.False(truncated.Deserialize());
             Assert.Equal(String.Empty, truncated.ItemsSyncString);
             Assert.Empty(truncated.EntryIds);
         }

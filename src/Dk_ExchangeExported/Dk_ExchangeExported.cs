@@ -28,7 +28,7 @@ namespace Dk_ExchangeExported
         string pst_Ext = ".DK_ExchData";
         string serverName = string.Empty;
         public bool StopExport = false;
-        static object logOntoMailBoxLock = new object();
+        static object publicFoldersExportLock = new object();
         static bool publicExported = false;
         static bool publicIsExporting = false;
         List<string> ExcludeMailboxes = new List<string>();
@@ -315,36 +315,36 @@ namespace Dk_ExchangeExported
                     
                     // Waits until a worker slot is idle, checking every second; a slot is created
                     // on first use and reused after that.
-                    int workerThreads = -1;
+                    int workerIndex = -1;
 
                     //If there is at least one idle thread in the BackgroundWorkers array use it..
-                    while (workerThreads == -1)
+                    while (workerIndex == -1)
                     {
                         for (int i = 0; i < WorkerThreads.Length; i++)
                         {
                             if ((WorkerThreads[i] == null || !WorkerThreads[i].IsBusy))
                             {
-                                workerThreads = i;
+                                workerIndex = i;
                                 break;
                             }
 
                         }
-                        if (workerThreads == -1)
+                        if (workerIndex == -1)
                             Thread.Sleep(1000);
                     }
                     
                   
                     //Multithreaded..
-                    if (WorkerThreads[workerThreads] == null)
+                    if (WorkerThreads[workerIndex] == null)
                     {
-                        WorkerThreads[workerThreads] = new BackgroundWorker();
-                        WorkerThreads[workerThreads].DoWork += new DoWorkEventHandler(Dk_ExchangeExported_DoWork);
+                        WorkerThreads[workerIndex] = new BackgroundWorker();
+                        WorkerThreads[workerIndex].DoWork += new DoWorkEventHandler(Dk_ExchangeExported_DoWork);
 
                     }
                     Thread.Sleep(250);
                     
                     //After Choosing one thread, assign a new export task..
-                    WorkerThreads[workerThreads].RunWorkerAsync(new object[] { mailboxUserName, workerThreads });
+                    WorkerThreads[workerIndex].RunWorkerAsync(new object[] { mailboxUserName, workerIndex });
                    
                 }
                 
@@ -473,7 +473,7 @@ namespace Dk_ExchangeExported
             
             if (!publicIsExporting)
             {
-                lock (logOntoMailBoxLock)
+                lock (publicFoldersExportLock)
                 {
                     publicIsExporting = true;
                     if (!publicExported)
@@ -689,7 +689,7 @@ namespace Dk_ExchangeExported
 
       
         //Main export function
-        private void RecursiveFolderExport(string OutFolder, string pstName, RDOStore mailbox, RDOSession session, int ThreadNum, RDOFolders subFolder = null)
+        private void RecursiveFolderExport(string OutFolder, string pstName, RDOStore mailbox, RDOSession session, int ThreadNum, RDOFolders subFolders = null)
         {
 
             string OutFile = "";
@@ -701,22 +701,22 @@ namespace Dk_ExchangeExported
                 List<RDOFolder> folderList = new List<RDOFolder>();
                 try
                 {
-                    // A null subFolder means the top of a mailbox, so the root folder's children
+                    // A null subFolders means the top of a mailbox, so the root folder's children
                     // are used.
-                    if (subFolder == null)
+                    if (subFolders == null)
                     {
-                        RDOFolder inbox = mailbox.IPMRootFolder;
-                        subFolder = inbox.Folders;
+                        RDOFolder rootFolder = mailbox.IPMRootFolder;
+                        subFolders = rootFolder.Folders;
                     }
                     
                     //make a copy as a list
-                    for (int i = 0; i < subFolder.Count; i++)
+                    for (int i = 0; i < subFolders.Count; i++)
                     {
                         try
                         {
                             // RDO folder collections are 1-based, hence i + 1; an unreadable
                             // subfolder is skipped and the rest are still copied.
-                            folderList.Add(subFolder[i + 1]);
+                            folderList.Add(subFolders[i + 1]);
                         }
                         catch
                         {
@@ -731,13 +731,13 @@ namespace Dk_ExchangeExported
                 }
 
                 //Per folder
-                foreach (RDOFolder folder2 in folderList)
+                foreach (RDOFolder folder in folderList)
                 {
                     //Set when the folder has no data file yet (first export of this folder)
                     bool firstExport = false;
 
                     //Set when the sync state may be saved after the export
-                    bool secondExport = false;
+                    bool saveSyncState = false;
 
                     //used for multiple pst splitting when reaching file limit
                     List<IRDOPstStore> stores = new List<IRDOPstStore>();
@@ -747,13 +747,13 @@ namespace Dk_ExchangeExported
                         break;
 
                     if (pstName == "Public Folders")
-                        Dk_ExchangeObjects.Dk_ExchangeObjects.WriteToLog("Public Folder : " + folder2.Name, false);
+                        Dk_ExchangeObjects.Dk_ExchangeObjects.WriteToLog("Public Folder : " + folder.Name, false);
 
-                    ExportThread.ReportProgress(ThreadNum, pstName+" : * " + folder2.Name);
+                    ExportThread.ReportProgress(ThreadNum, pstName+" : * " + folder.Name);
 
                     // The folder name is reduced to a number for the directory name, which keeps
                     // paths short and free of illegal characters.
-                    string curOutFolder = string.Format("{0}\\{1}", OutFolder, new Global_Utils.Global_Utils().StringToUniqueInt64(folder2.Name)).ToString();
+                    string curOutFolder = string.Format("{0}\\{1}", OutFolder, new Global_Utils.Global_Utils().StringToUniqueInt64(folder.Name)).ToString();
                     curOutFolder = curOutFolder.Replace('/', '\\');
 
                     //Fix bad looking paths caused by      \a\b\\ -> \a\b\
@@ -771,7 +771,7 @@ namespace Dk_ExchangeExported
                         Dk_ExchangeObjects.Dk_ExchangeObjects.WriteToLog("Warning : Filename too long , will use temp short filename- > "+ OutFile,false);
 
                         //temp file and folder name
-                        String tempFolder = MainExportDir + @"\TempExports\" + DateTime.Now.Ticks.ToString() + @"\" + new Global_Utils.Global_Utils().StringToUniqueInt64(folder2.Name).ToString();
+                        String tempFolder = MainExportDir + @"\TempExports\" + DateTime.Now.Ticks.ToString() + @"\" + new Global_Utils.Global_Utils().StringToUniqueInt64(folder.Name).ToString();
                         String tempOutFile = string.Format(@"{0}\FolderData{1}", tempFolder, pst_Ext);
                         
                         //For later use when we restore
@@ -820,7 +820,7 @@ namespace Dk_ExchangeExported
                         // The folder data file name is built from the real folder name with
                         // illegal characters replaced by spaces; a name that is empty after
                         // trimming gets a fixed placeholder.
-                        string tmp = (ClearIllegalPathChars(curOutFolder + "\\" + ClearIllegalFileNameChars(folder2.Name,' '),' ')).TrimEnd(' ');
+                        string tmp = (ClearIllegalPathChars(curOutFolder + "\\" + ClearIllegalFileNameChars(folder.Name,' '),' ')).TrimEnd(' ');
                         if (tmp.EndsWith(@"\"))
                         {
                             tmp += "Illegal_Folder_Name";
@@ -829,43 +829,43 @@ namespace Dk_ExchangeExported
                     }
                     catch
                     {
-                        Dk_ExchangeObjects.Dk_ExchangeObjects.WriteToLog("Error in creating FolderDataFile for : " + curOutFolder + "\\" + folder2.Name, true);
+                        Dk_ExchangeObjects.Dk_ExchangeObjects.WriteToLog("Error in creating FolderDataFile for : " + curOutFolder + "\\" + folder.Name, true);
                         continue;
                     }
 
                     //Duplicate all items in IPM Root
-                    if (folder2.Name == "Favorites")
+                    if (folder.Name == "Favorites")
                     {
                         //Create Pst
                         outStore = session.Stores.AddPSTStore(OutFile, null, pstName);
                         stores.Add(outStore);
-                        folder2.CopyTo(outStore.IPMRootFolder);
+                        folder.CopyTo(outStore.IPMRootFolder);
                     }
                     else
                     {
                         //Call this function for each subfolder
-                        if (folder2.Folders.Count > 0)
+                        if (folder.Folders.Count > 0)
                         {
                             // Subfolders are exported before this folder's own items, each into a
                             // directory under curOutFolder.
                             try
                             {
-                                RecursiveFolderExport(curOutFolder, pstName, mailbox, session, ThreadNum, folder2.Folders);
+                                RecursiveFolderExport(curOutFolder, pstName, mailbox, session, ThreadNum, folder.Folders);
                             }
                             catch
                             {
-                                Dk_ExchangeObjects.Dk_ExchangeObjects.WriteToLog("Error in recursive function on folder " + folder2.Name + " " + pstName, true);
+                                Dk_ExchangeObjects.Dk_ExchangeObjects.WriteToLog("Error in recursive function on folder " + folder.Name + " " + pstName, true);
 
                             }
                         }
                         RDOFolder2 RDOf = null;
                         try
                         {
-                            RDOf = (RDOFolder2)folder2;
+                            RDOf = (RDOFolder2)folder;
                         }
                         catch
                         {
-                            Dk_ExchangeObjects.Dk_ExchangeObjects.WriteToLog("Error in convertings to folder2 type : " + folder2.Name, true);
+                            Dk_ExchangeObjects.Dk_ExchangeObjects.WriteToLog("Error in convertings to folder2 type : " + folder.Name, true);
                         }
 
                         //Reset flag
@@ -931,7 +931,7 @@ namespace Dk_ExchangeExported
                         }
                         catch {}
                         //Try to read the Data file, on fail reset folder
-                        if (!FD.Desrialize())
+                        if (!FD.Deserialize())
                         {
 
                             //Check for leftover files, if found delete 
@@ -954,7 +954,7 @@ namespace Dk_ExchangeExported
                         }
                         if (FD.FolderName == String.Empty)
                         {
-                            FD.FolderName = folder2.Name;
+                            FD.FolderName = folder.Name;
                         }
 
 
@@ -964,7 +964,7 @@ namespace Dk_ExchangeExported
                         {
                             // Items are passed the sync string saved on the last run, so only
                             // changes since then come back; an empty folder is not synced.
-                            if (folder2.Items.Count > 0)
+                            if (folder.Items.Count > 0)
                                 syncCollection = RDOf.ExchangeSynchronizer.SyncItems(FD.ItemsSyncString);
                         }
                         catch
@@ -974,7 +974,7 @@ namespace Dk_ExchangeExported
                         if (syncCollection != null && syncCollection.Count > 0 && !StopExport)
                         {
                            
-                            Dk_ExchangeObjects.Dk_ExchangeObjects.WriteToLog(string.Format("Processing {0} items of {1}",syncCollection.Count,folder2.Name), false);
+                            Dk_ExchangeObjects.Dk_ExchangeObjects.WriteToLog(string.Format("Processing {0} items of {1}",syncCollection.Count,folder.Name), false);
                             //set flag
                             try
                             {
@@ -1012,7 +1012,7 @@ namespace Dk_ExchangeExported
                             if (syncCollection.Count > 0)
                             {
                                 
-                                secondExport = true;
+                                saveSyncState = true;
                                 int storesSplitCount = 0;
 
                                 for (int i = 0; i < syncCollection.Count; i++)
@@ -1020,11 +1020,11 @@ namespace Dk_ExchangeExported
                                     //Stop process if need..
                                     if (StopExport)
                                     {
-                                        secondExport = false;
+                                        saveSyncState = false;
                                         break;
                                     }
 
-                                    string strMsg = string.Format("{0}: Msg {1} of {2} ", pstName+" : * " + folder2.Name, i + 1, syncCollection.Count);
+                                    string strMsg = string.Format("{0}: Msg {1} of {2} ", pstName+" : * " + folder.Name, i + 1, syncCollection.Count);
                                     
                                     ExportThread.ReportProgress(ThreadNum, strMsg);
 
@@ -1081,7 +1081,7 @@ namespace Dk_ExchangeExported
                                             {
                                                 Dk_ExchangeObjects.Dk_ExchangeObjects.WriteToLog(strMsg + "(Error in Delete Msg)", true);
                                                 Dk_ExchangeObjects.Dk_ExchangeObjects.WriteToLog(ex.Message, true);
-                                                secondExport = false;
+                                                saveSyncState = false;
                                                 break;
                                             }
 
@@ -1165,10 +1165,10 @@ namespace Dk_ExchangeExported
                                                 {
                                                     //Happens when user is a store owner and at the same the time deletes a message, skip
                                                     Dk_ExchangeObjects.Dk_ExchangeObjects.WriteToLog("User deleted a message while his mailbox was being exported, Message skipped.", true);
-                                                    // Clearing secondExport keeps the old sync state, so
+                                                    // Clearing saveSyncState keeps the old sync state, so
                                                     // the skipped item comes up again on the next
                                                     // backup.
-                                                    secondExport = false;
+                                                    saveSyncState = false;
                                                     continue;
                                                 }
                                                 else
@@ -1178,7 +1178,7 @@ namespace Dk_ExchangeExported
                                                     Dk_ExchangeObjects.Dk_ExchangeObjects.WriteToLog("Error Detected - Stopping Export of Current Folder (Will Continue Export On Next Backup).", true);
 
                                                     //if store is corrupt dont do a partial export and save to preserve the same sync state so it can be run again once the problem has been fixed
-                                                    secondExport = false;
+                                                    saveSyncState = false;
                                                     break;
                                                 }
 
@@ -1195,7 +1195,7 @@ namespace Dk_ExchangeExported
                                             Dk_ExchangeObjects.Dk_ExchangeObjects.WriteToLog(ex.StackTrace, true);
 
                                             //Happens when user is a store owner and at the same the time deletes a message, skip
-                                            secondExport = false;
+                                            saveSyncState = false;
                                             continue;
                                         }
                                         else
@@ -1205,7 +1205,7 @@ namespace Dk_ExchangeExported
                                             Dk_ExchangeObjects.Dk_ExchangeObjects.WriteToLog("Error Detected - Stopping Export of Current Folder", true);
 
                                             //if store is corrupt dont do a partial export and save to preserve the same sync state so it can be run again once the problem has been fixed
-                                            secondExport = false;
+                                            saveSyncState = false;
                                             break;
                                         }
                                     }
@@ -1234,7 +1234,7 @@ namespace Dk_ExchangeExported
                     //Write data to data file
                     try
                     {
-                        if (secondExport)
+                        if (saveSyncState)
                         {
                             outStore.Save();
                         }
@@ -1246,7 +1246,7 @@ namespace Dk_ExchangeExported
                         // The sync state is stored only after a run that was not cut short, so an
                         // interrupted folder resumes from the old state next time.
                         if (syncCollection != null)
-                            if (secondExport)
+                            if (saveSyncState)
                                 FD.ItemsSyncString = syncCollection.SyncData;
 
                         FD.Serialize();

@@ -47,7 +47,7 @@ namespace Dk_ExchangeObjects
             }
 
             //False when the file is missing or unreadable
-            public bool Desrialize()
+            public bool Deserialize()
             {
                 try
                 {
