@@ -420,14 +420,14 @@ namespace Dk_ExchangeExported
 				//if failed log on with the username parameter
                 if (store == null)
                 {
-                    ExportThread.ReportProgress(ThreadNum, string.Format("Faile loggin in as " + userName));
+                    ExportThread.ReportProgress(ThreadNum, "Faile loggin in as " + userName);
                     store = GetMailBox(ThreadNum, userName, true);
                 }
 
 				//if failed again try log on with group username again.. maybe it will work..
                 if (store == null)
                 {
-                    ExportThread.ReportProgress(ThreadNum, string.Format("Faile loggin in as " + LogonUserName));
+                    ExportThread.ReportProgress(ThreadNum, "Faile loggin in as " + LogonUserName);
                     Thread.Sleep(5000);
                 }
                 else
@@ -593,7 +593,7 @@ namespace Dk_ExchangeExported
                 ExportThread.ReportProgress(ThreadNum, string.Format("Setting Language Parameters : Locale={0} ,Codepage={1}", LocaleID, CodePageID));
                 session.SetLocaleIDs(LocaleID, CodePageID);
 
-                ExportThread.ReportProgress(ThreadNum, string.Format("Starting a new session.."));
+                ExportThread.ReportProgress(ThreadNum, "Starting a new session..");
 
                 try
                 {
@@ -653,14 +653,14 @@ namespace Dk_ExchangeExported
                 {
                     try
                     {
-                        store = (RDOStore)session.GetSharedMailbox(userName);
+                        store = session.GetSharedMailbox(userName);
                         //Check that we connected succesfully..
                         if (store.IPMRootFolder.Folders == null)
                             throw new Exception("IPMRootFolder is null");
                     }
                     catch
                     {
-                        store = (RDOStore)session.GetSharedMailBoxEx(userName, 1, 0);
+                        store = session.GetSharedMailBoxEx(userName, 1, 0);
 
                         if (store.IPMRootFolder.Folders == null)
                             throw new Exception("IPMRootFolder is null");
@@ -683,8 +683,7 @@ namespace Dk_ExchangeExported
         //gets the current computer domain.. 
         public static string GetDomainName()
         {
-            string _DomainName = IPGlobalProperties.GetIPGlobalProperties().DomainName;
-            return _DomainName;
+            return IPGlobalProperties.GetIPGlobalProperties().DomainName;
         }
 
       
@@ -753,7 +752,7 @@ namespace Dk_ExchangeExported
 
                     // The folder name is reduced to a number for the directory name, which keeps
                     // paths short and free of illegal characters.
-                    string curOutFolder = string.Format("{0}\\{1}", OutFolder, new Global_Utils.Global_Utils().StringToUniqueInt64(folder.Name)).ToString();
+                    string curOutFolder = string.Format("{0}\\{1}", OutFolder, new Global_Utils.Global_Utils().StringToUniqueInt64(folder.Name));
                     curOutFolder = curOutFolder.Replace('/', '\\');
 
                     //Fix bad looking paths caused by      \a\b\\ -> \a\b\
@@ -1059,7 +1058,7 @@ namespace Dk_ExchangeExported
                                                     {
                                                         try
                                                         {
-                                                            msgToDel = (RDOMail)stores[pstCount].GetMessageFromID(FD.EntryIds[hash]);
+                                                            msgToDel = stores[pstCount].GetMessageFromID(FD.EntryIds[hash]);
                                                             if (msgToDel != null)
                                                                 break;
                                                         }
@@ -1096,7 +1095,7 @@ namespace Dk_ExchangeExported
                                             string entryid = string.Empty;
                                             try
                                             {
-                                                entryid = ((RDOMail)syncCollection[i + 1].Item).EntryID;
+                                                entryid = syncCollection[i + 1].Item.EntryID;
                                             }
                                             catch
                                             {
@@ -1118,10 +1117,10 @@ namespace Dk_ExchangeExported
                                                     {
                                                        throw new Exception("MAPI_E_TABLE_TOO_BIG");
                                                     }
-                                                    ((RDOMail)syncCollection[i + 1].Item).CopyTo(outStore.IPMRootFolder);
+                                                    syncCollection[i + 1].Item.CopyTo(outStore.IPMRootFolder);
                                                     // Recording the archive entry id lets a later sync
                                                     // delete this exact copy.
-                                                    FD.EntryIds.Add(hash, ((RDOMail)outStore.IPMRootFolder.Items[target + 1]).EntryID);
+                                                    FD.EntryIds.Add(hash, outStore.IPMRootFolder.Items[target + 1].EntryID);
                                                 }
                                                 else
                                                     continue;
